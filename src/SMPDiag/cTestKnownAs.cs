@@ -53,7 +53,7 @@ namespace SMPDiag
 					else
 					{
 						resultCount = Int64.Parse(reader["errorlevel"].ToString());
-						errorLevel = resultCount > 0 ? eAutoErrorLevel.Warning : eAutoErrorLevel.Information;
+						errorLevel = resultCount > 0 ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information;
 					}
 
 					if (reader["summary"] != null)

@@ -72,7 +72,7 @@ namespace SMPDiag
                 while (reader.Read())
                 {
                     long number = long.Parse(reader[1].ToString());
-                    errorLevel = (number>0) ? eAutoErrorLevel.eError : eAutoErrorLevel.eInfo;
+                    errorLevel = (number>0) ? eAutoErrorLevel.Action : eAutoErrorLevel.Information;
                     testResults = reader["summary"].ToString();
                     break;
                 }

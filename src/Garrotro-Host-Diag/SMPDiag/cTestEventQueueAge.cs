@@ -38,7 +38,7 @@ namespace SMPDiag
                 }
                 cleanUpSQLConnection();
 
-                errorLevel = nseCount > 0 ? eAutoErrorLevel.Action : eAutoErrorLevel.Good;
+                errorLevel = nseCount > 0 ? eAutoErrorLevel.Action : eAutoErrorLevel.Information;
                 testResults = string.Format("NSEs older than a week: {0:n0}", nseCount);
             }
             catch (Exception e)

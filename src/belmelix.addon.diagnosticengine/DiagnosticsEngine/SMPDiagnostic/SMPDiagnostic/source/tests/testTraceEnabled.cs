@@ -1,5 +1,4 @@
 using System;
-using SMPDiag.View;
 
 using Microsoft.Win32;
 using System.Diagnostics;
