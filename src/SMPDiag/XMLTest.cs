@@ -23,6 +23,8 @@ namespace SMPDiag
 		public cXMLTest(string xmlFileName)
 		{
             ParseXML(xmlFileName);
+            baseSQlQuery = SQlQuery;
+            baseDetailsSQlQuery = detailsSQlQuery;
 		}
 
 		private void ParseXML(string XML)

@@ -60,7 +60,7 @@ namespace SMPDiag
                             if (file.LastWriteTime > DateTime.Now - TimeSpan.FromDays(7))
                             {
                                 logFilesFound = true;
-                                using (StreamReader logFileText = new StreamReader(logsDirectory + "\\" + file.Name))
+                                using (StreamReader logFileText = new StreamReader(file.FullName))
                                 {
                                     logFilesContent += logFileText.ReadToEnd();
                                 }

@@ -199,6 +199,7 @@ namespace SMPDiag
             this.SMPCheckBox.TabIndex = 11;
             this.SMPCheckBox.Text = "SMP";
             this.SMPCheckBox.UseVisualStyleBackColor = false;
+            this.SMPCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // SQLCheckBox
             // 
@@ -212,6 +213,7 @@ namespace SMPDiag
             this.SQLCheckBox.TabIndex = 12;
             this.SQLCheckBox.Text = "SQL";
             this.SQLCheckBox.UseVisualStyleBackColor = false;
+            this.SQLCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // taskCheckBox
             // 
@@ -225,6 +227,7 @@ namespace SMPDiag
             this.taskCheckBox.TabIndex = 13;
             this.taskCheckBox.Text = "Task";
             this.taskCheckBox.UseVisualStyleBackColor = false;
+            this.taskCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // patchCheckBox
             // 
@@ -236,6 +239,7 @@ namespace SMPDiag
             this.patchCheckBox.TabIndex = 14;
             this.patchCheckBox.Text = "Patch";
             this.patchCheckBox.UseVisualStyleBackColor = false;
+            this.patchCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // DSCheckBox
             // 
@@ -247,6 +251,7 @@ namespace SMPDiag
             this.DSCheckBox.TabIndex = 15;
             this.DSCheckBox.Text = "DS";
             this.DSCheckBox.UseVisualStyleBackColor = false;
+            this.DSCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // inventoryCheckBox
             // 
@@ -258,6 +263,7 @@ namespace SMPDiag
             this.inventoryCheckBox.TabIndex = 16;
             this.inventoryCheckBox.Text = "Inventory";
             this.inventoryCheckBox.UseVisualStyleBackColor = false;
+            this.inventoryCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // assetCheckBox
             // 
@@ -269,6 +275,7 @@ namespace SMPDiag
             this.assetCheckBox.TabIndex = 17;
             this.assetCheckBox.Text = "Asset";
             this.assetCheckBox.UseVisualStyleBackColor = false;
+            this.assetCheckBox.CheckedChanged += new System.EventHandler(this.CheckBox_CheckedChanged);
             // 
             // allNoneFlowLayoutPanel
             // 
@@ -947,6 +954,16 @@ namespace SMPDiag
             testList.Add(new cTestKnownAs());
 
             testList.Add(new cTestAgentBlacklistActive());
+
+            //XML defined tests in the Tests folder beside SMPDiag.exe
+            String xmlTestsFolder = Path.Combine(Path.GetDirectoryName(typeof(SwatToolsForm).Assembly.Location), "Tests");
+            if (Directory.Exists(xmlTestsFolder))
+            {
+                foreach (String xmlTestFile in Directory.GetFiles(xmlTestsFolder, "*.xml"))
+                {
+                    testList.Add(new cXMLTest(File.ReadAllText(xmlTestFile)));
+                }
+            }
 
          }
 
