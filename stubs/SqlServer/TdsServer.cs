@@ -91,7 +91,8 @@ namespace SqlServerStandIn
                                 WriteLoginAck(tokens, ReadLoginDatabase(message));
                                 break;
                             case SqlBatch:
-                                WriteAnswer(tokens, answers, Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), false);
+                                int text = SkipHeaders(message);
+                                WriteAnswer(tokens, answers, Encoding.Unicode.GetString(message, text, message.Length - text), false);
                                 break;
                             case Rpc:
                                 WriteAnswer(tokens, answers, ReadRpcStatement(message), true);
@@ -366,14 +367,10 @@ namespace SqlServerStandIn
         {
             byte[] chars = Encoding.Unicode.GetBytes(text);
             byte[] result = new byte[chars.Length + (wide ? 2 : 1)];
+            result[0] = (byte)text.Length;
             if (wide)
             {
-                result[0] = (byte)text.Length;
                 result[1] = (byte)(text.Length >> 8);
-            }
-            else
-            {
-                result[0] = (byte)text.Length;
             }
             chars.CopyTo(result, wide ? 2 : 1);
             return result;
