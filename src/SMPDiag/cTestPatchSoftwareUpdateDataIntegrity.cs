@@ -9,7 +9,7 @@ namespace SMPDiag
 	{
 		private const string SQlQuery = "select 'Software Update Data Integrity issues: ' + cast (COUNT (*) as nvarchar (20)) as 'Summary' " +
 										"\r\n        ,case " +
-										"\r\n        when COUNT (*) > 1 then 1" +
+										"\r\n        when COUNT (*) > 0 then 1" +
 										"\r\n        else 2" +
 										"\r\n  end" +
 										"\r\n  as 'errorlevel'" +
@@ -24,7 +24,7 @@ namespace SMPDiag
 										"\r\n              where (ipsr._ResourceGuid is null " +
 										"\r\n                        or su2vend.ChildResourceGuid is null" +
 										"\r\n                        or (ipsr.ProviderGuid IS NOT NULL and su2vend.ChildResourceGuid IS NOT NULL and ipsr.ProviderGuid <> su2vend.ChildResourceGuid))" +
-										"\r\n                        and (ipsr._ResourceGuid is not null and su2vend.ChildResourceGuid is not null)" +
+										"\r\n                        and (ipsr._ResourceGuid is not null or su2vend.ChildResourceGuid is not null)" +
 										"\r\n              ) a";
 
         private const string detailsSQlQuery = "select" +
@@ -50,7 +50,7 @@ namespace SMPDiag
                                         "\r\nwhere (ipsr._ResourceGuid is null " +
                                         "\r\n    or su2vend.ChildResourceGuid is null" +
                                         "\r\n    or (ipsr.ProviderGuid IS NOT NULL and su2vend.ChildResourceGuid IS NOT NULL and ipsr.ProviderGuid <> su2vend.ChildResourceGuid))" +
-                                        "\r\n    and (ipsr._ResourceGuid is not null and su2vend.ChildResourceGuid is not null)";
+                                        "\r\n    and (ipsr._ResourceGuid is not null or su2vend.ChildResourceGuid is not null)";
 
         public cTestPatchSoftwareUpdateDataIntegrity()
 		{

@@ -9,7 +9,7 @@ namespace SMPDiag
             "select " +
             "\r\n             'Missing or Missmatched vendors: ' + cast (COUNT (*) as nvarchar (20)) as 'Summary' " +
             "\r\n        ,case " +
-            "\r\n            when COUNT (*) > 1 then 1" +
+            "\r\n            when COUNT (*) > 0 then 1" +
             "\r\n            else 2" +
             "\r\n            end" +
             "\r\n      as 'errorlevel'" +

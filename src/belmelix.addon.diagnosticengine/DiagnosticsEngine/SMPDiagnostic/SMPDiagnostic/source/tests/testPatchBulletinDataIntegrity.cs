@@ -6,7 +6,7 @@ namespace SMPDiag
     {
 		private const string SQlQuery = @"select 'Bulletin Data Integrity issues: ' + cast (COUNT (*) as nvarchar (20)) as 'Summary' 
     ,case 
-    when COUNT (*) > 1 then 1
+    when COUNT (*) > 0 then 1
     else 2
 end
 as 'errorlevel'
@@ -31,7 +31,7 @@ from
       ,vc2.Guid as 'ResourceAssociationGuid'      
 from vRM_Software_Bulletin_Item vsb
 left join [Inv_PM_Severity_Rating] ipsr on ipsr._ResourceGuid = vsb.Guid
-left join vRM_Company_Item vc on vc.Guid = vsb.Guid
+left join vRM_Company_Item vc on vc.Guid = ipsr.ProviderGuid
 left join ResourceAssociation bul2company on bul2company.ParentResourceGuid = vsb.Guid
     and bul2company.ResourceAssociationTypeGuid = '2FFEB9F0-601E-4746-A830-BDB200076503'--Software Bulletin To Vendor
 left join vRM_Company_Item vc2 on vc2.Guid = bul2company.ChildResourceGuid
