@@ -27,7 +27,7 @@ namespace SMPDiag
 				{
 					long advCount = long.Parse(reader[0].ToString());
 
-					this.errorLevel = ((advCount > 50) ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information);
+					this.errorLevel = ((advCount > 0) ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information);
 					this.testResults = string.Format("Number of policies with 50+ patches: {0:n0}", advCount);
 
 					break;

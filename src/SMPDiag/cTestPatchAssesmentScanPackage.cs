@@ -12,8 +12,8 @@ set @PkgSvrCount = (select COUNT (distinct Guid) from vPackageServiceResource)
 
 select 'Status of ''Patch Windows System Assessment Scan Tool Package'': ' + cast (COUNT (*) as nvarchar (20)) as 'Summary' 
             ,case 
-            when cast (COUNT (*) as float) > (@PkgSvrCount * .5) then 1
             when cast (COUNT (*) as float) > (@PkgSvrCount * .9) then 0
+            when cast (COUNT (*) as float) > (@PkgSvrCount * .5) then 1
             else 2
       end
       as 'errorlevel'
