@@ -8,10 +8,10 @@ namespace SMPDiag
 	class cTestAgentBlacklistActive : cAutoDiagnostic
 	{
 		private const string SQlQuery = @"select " +
-										"\r\n             'Active Blacklisted computers: ' + cast (COUNT (ccr.ResourceGuid) as nvarchar (20)) as 'Summary' " +
+										"\r\n             'Active Blacklisted computers: ' + cast (COUNT (*) OVER () as nvarchar (20)) as 'Summary' " +
 										"\r\n        ,case " +
-										"\r\n            when COUNT (ccr.ResourceGuid) > 10 then 0" +
-										"\r\n            when COUNT (ccr.ResourceGuid) > 1 then 1" +
+										"\r\n            when COUNT (*) OVER () > 10 then 0" +
+										"\r\n            when COUNT (*) OVER () > 0 then 1" +
 										"\r\n            else 2" +
 										"\r\n            end" +
 										"\r\n      as 'errorlevel'" +

@@ -14,7 +14,8 @@ namespace SMPDiag
 		and ia.Enabled = 1
 		having COUNT (ic.Guid) > 1))
 	begin
-		select  count (distinct rtcc.ResourceGuid) 'Count of computers in two or more Software Update Agent Configuration Policies'
+		select  count (*) 'Count of computers in two or more Software Update Agent Configuration Policies'
+		from (select rtcc.ResourceGuid
 		from Item i
 			   join ItemClass ic on ic.Guid = i.Guid
 			   join ItemActive ia on ia.Guid = i.Guid
@@ -22,8 +23,8 @@ namespace SMPDiag
 			   join ResourceTargetMembershipCache rtcc on rtcc.ResourceTargetGuid = iat.ResourceTargetGuid
 		where ia.Enabled = 1
 			   and ic.ClassGuid in ('5E5BDE22-C290-4A94-A36C-C5076DA6D565')--Altiris.PatchManagementCore.Policies.PatchAgentPolicy
-		group by rtcc.ResourceTargetGuid
-		having COUNT (distinct i.Guid) > 1
+		group by rtcc.ResourceGuid
+		having COUNT (distinct i.Guid) > 1) a
 	end";
 
         const string detailsSQlQuery = @"if exists ((
