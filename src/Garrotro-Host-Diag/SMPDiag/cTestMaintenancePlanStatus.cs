@@ -13,10 +13,8 @@ namespace SMPDiag
                 "\r\nleft join msdb.dbo.sysmaintplan_subplans sp on sp.plan_id = p.id" +
                 "\r\nleft join msdb.dbo.[sysmaintplan_log] pl on pl.plan_id = sp.plan_id" +
                 "\r\nleft join msdb.dbo.[sysmaintplan_logdetail] pld on pld.task_detail_id = pl.task_detail_id" +
-                "\r\n       and pld.line1 like 'Rebuild Index%' or pld.line1 like 'Update Statistics%'" +
+                "\r\n       and (pld.line1 like 'Rebuild Index%' or pld.line1 like 'Update Statistics%')" +
                 "\r\nwhere line3 like '%' + DB_NAME () + '%'" +
-                "\r\nand ( pld.succeeded <> 1" +
-                "\r\nor datediff (MINUTE, pl.start_time, pl.end_time) > 1)" +
                 "\r\nand pl.start_time > GETDATE () - 7" +
                 "\r\ngroup by pld.succeeded, p.id, sp.subplan_id)" +
                 
@@ -41,7 +39,7 @@ namespace SMPDiag
                 "\r\nleft join msdb.dbo.sysmaintplan_subplans sp on sp.plan_id = p.id" +
                 "\r\nleft join msdb.dbo.[sysmaintplan_log] pl on pl.plan_id = sp.plan_id" +
                 "\r\nleft join msdb.dbo.[sysmaintplan_logdetail] pld on pld.task_detail_id = pl.task_detail_id" +
-                "\r\n       and pld.line1 like 'Rebuild Index%' or pld.line1 like 'Update Statistics%'" +
+                "\r\n       and (pld.line1 like 'Rebuild Index%' or pld.line1 like 'Update Statistics%')" +
                 "\r\nwhere line3 like '%' + DB_NAME () + '%'" +
                 "\r\nand pld.succeeded <> 1" +
                 "\r\nand pl.start_time > GETDATE () - 7" +
