@@ -18,7 +18,7 @@ namespace SMPDiag
         long resultCount = 0;
 
         const string SQlQuery =
-"select 'Is the vContractResource view optimized: ' + case when v.TABLE_NAME IS NULL then 'Yes' else 'No' end as 'Summary' \r\n            ,case \r\n            when COUNT (distinct v.TABLE_NAME) > 0 then 1\r\n            else 2\r\n      end\r\n      as 'errorlevel'\r\nfrom INFORMATION_SCHEMA.VIEWS v\r\nwhere v.TABLE_NAME = 'vContractResource'\r\nand v.VIEW_DEFINITION like '%vResourceHierarchy%'\r\ngroup by v.TABLE_NAME";
+"select 'Is the vContractResource view optimized: ' + case when COUNT (distinct v.TABLE_NAME) = 0 then 'Yes' else 'No' end as 'Summary' \r\n            ,case \r\n            when COUNT (distinct v.TABLE_NAME) > 0 then 1\r\n            else 2\r\n      end\r\n      as 'errorlevel'\r\nfrom INFORMATION_SCHEMA.VIEWS v\r\nwhere v.TABLE_NAME = 'vContractResource'\r\nand v.VIEW_DEFINITION like '%vResourceHierarchy%'";
 
         const string detailsSQlQuery = "sp_helptext vContractResource";
 

@@ -7,8 +7,8 @@ namespace SMPDiag
         const string SQlQuery =
             "select 'Patch Targets\\Filters with 0 Membership: ' + cast (COUNT (*) as nvarchar (20)) as 'Summary' " +
             "\r\n            ,case " +
-            "\r\n            when COUNT (*) = 1 or max (a.[Last Updated]) < GETDATE () - 7 then 1" +//less than a week is 'a' level
             "\r\n            when COUNT (*) > 1 or max (a.[Last Updated]) < GETDATE () - 30 then 0" +//a month is a 'bad' level
+            "\r\n            when COUNT (*) = 1 or max (a.[Last Updated]) < GETDATE () - 7 then 1" +//less than a week is 'a' level
             "\r\n            else 2" +
             "\r\n      end" +
             "\r\n      as 'errorlevel'" +
@@ -16,8 +16,8 @@ namespace SMPDiag
             "\r\n      (" +
             "\r\n            select i.Guid, MAX (rtmc.LastUpdated) as 'Last Updated'" +
             "\r\n            from ResourceTargetMembershipCache rtmc" +
-            "\r\n            join Item i on i.Guid = rtmc.ResourceTargetGuid" +
-            "\r\n            where rtmc.ResourceTargetGuid in" +
+            "\r\n            right join Item i on i.Guid = rtmc.ResourceTargetGuid" +
+            "\r\n            where i.Guid in" +
             "\r\n            ('2329b62c-61fb-4be4-ad63-f8cc6d433dd6',--Default Filter for Software Update Plug-in Policy" +
             "\r\n            '96F806F1-D46D-47AA-BB40-2E2E5EFBF4C3',--All Computers without Software Update Plug-in Installed Target" +
             "\r\n            '3a264bc7-52f6-4197-acb9-f179aef5e7f0',--Default Software Update Plug-in Policy Target" +
@@ -33,9 +33,9 @@ namespace SMPDiag
             "\r\n" +
             "\r\n            select i.Guid, MAX (c.LastUpdated)" +
             "\r\n            from CollectionMembership rtmc" +
-            "\r\n            join [Collection] c on c.Guid = rtmc.CollectionGuid" +
-            "\r\n            join Item i on i.Guid = rtmc.CollectionGuid" +
-            "\r\n            where rtmc.ResourceGuid in" +
+            "\r\n            right join [Collection] c on c.Guid = rtmc.CollectionGuid" +
+            "\r\n            join Item i on i.Guid = c.Guid" +
+            "\r\n            where c.Guid in" +
             "\r\n            ('2329b62c-61fb-4be4-ad63-f8cc6d433dd6')--Default Filter for Software Update Plug-in Policy" +
             "\r\n            group by i.Guid" +
             "\r\n            having COUNT (rtmc.ResourceGuid) = 0" +
@@ -47,8 +47,8 @@ namespace SMPDiag
             "\r\n      (" +
             "\r\n            select i.Name as 'Target\\Filter', COUNT (rtmc.ResourceGuid) 'Count', MAX (rtmc.LastUpdated) as 'Last Updated'" +
             "\r\n            from ResourceTargetMembershipCache rtmc" +
-            "\r\n            join Item i on i.Guid = rtmc.ResourceTargetGuid" +
-            "\r\n            where rtmc.ResourceTargetGuid in" +
+            "\r\n            right join Item i on i.Guid = rtmc.ResourceTargetGuid" +
+            "\r\n            where i.Guid in" +
             "\r\n            ('2329b62c-61fb-4be4-ad63-f8cc6d433dd6',--Default Filter for Software Update Plug-in Policy" +
             "\r\n            '96F806F1-D46D-47AA-BB40-2E2E5EFBF4C3',--All Computers without Software Update Plug-in Installed Target" +
             "\r\n            '3a264bc7-52f6-4197-acb9-f179aef5e7f0',--Default Software Update Plug-in Policy Target" +
@@ -64,9 +64,9 @@ namespace SMPDiag
             "\r\n" +
             "\r\n            select i.Name, COUNT (rtmc.ResourceGuid), MAX (c.LastUpdated)" +
             "\r\n            from CollectionMembership rtmc" +
-            "\r\n            join [Collection] c on c.Guid = rtmc.CollectionGuid" +
-            "\r\n            join Item i on i.Guid = rtmc.CollectionGuid" +
-            "\r\n            where rtmc.ResourceGuid in" +
+            "\r\n            right join [Collection] c on c.Guid = rtmc.CollectionGuid" +
+            "\r\n            join Item i on i.Guid = c.Guid" +
+            "\r\n            where c.Guid in" +
             "\r\n            ('2329b62c-61fb-4be4-ad63-f8cc6d433dd6')--Default Filter for Software Update Plug-in Policy" +
             "\r\n            group by i.Name" +
             "\r\n            having COUNT (rtmc.ResourceGuid) = 0" +
