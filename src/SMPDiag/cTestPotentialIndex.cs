@@ -55,7 +55,7 @@ SELECT
              when a.[Equality Columns] IS NOT NULL and a.[Inequality Columns] IS null and a.[Included Columns] IS NOT NULL 
              then 'CREATE NONCLUSTERED INDEX [IDX_' + a.[Table] + '_' + REPLACE (REPLACE (REPLACE (REPLACE (a.[Included Columns], ',', '_'), ' ', ''), '[', ''), ']','') + '_SMPDiag] ON [dbo].' + a.[Table] + ' (' + a.[Equality Columns] + ' ASC) INCLUDE (' + a.[Included Columns] + ' );'
              when a.[Equality Columns] IS NOT NULL and a.[Included Columns] IS NOT NULL and a.[Included Columns] IS NOT NULL
-             then 'CREATE NONCLUSTERED INDEX [IDX_' + a.[Table] + '_' + REPLACE (REPLACE (REPLACE (REPLACE (a.[Included Columns], ',', '_'), ' ', ''), '[', ''), ']','') + '_SMPDiag] ON [dbo].' + a.[Table] + ' (' + a.[Equality Columns] + ', ' + a.[Inequality Columns] + ' ASC) INCLUDE (' + a.[Included Columns] + ', ' + a.[Inequality Columns] + ' );'
+             then 'CREATE NONCLUSTERED INDEX [IDX_' + a.[Table] + '_' + REPLACE (REPLACE (REPLACE (REPLACE (a.[Included Columns], ',', '_'), ' ', ''), '[', ''), ']','') + '_SMPDiag] ON [dbo].' + a.[Table] + ' (' + a.[Equality Columns] + ', ' + a.[Inequality Columns] + ' ASC) INCLUDE (' + a.[Included Columns] + ' );'
              when a.[Equality Columns] IS NOT NULL and a.[Inequality Columns] IS null and a.[Included Columns] IS NULL 
              then 'CREATE NONCLUSTERED INDEX [IDX_' + a.[Table] + '_' + REPLACE (REPLACE (REPLACE (REPLACE (a.[Equality Columns], ',', '_'), ' ', ''), '[', ''), ']','') + '_SMPDiag] ON [dbo].' + a.[Table] + ' (' + a.[Equality Columns] + ' ASC);'
              when a.[Equality Columns] IS NULL and a.[Inequality Columns] IS NOT NULL and a.[Included Columns] IS NOT NULL 

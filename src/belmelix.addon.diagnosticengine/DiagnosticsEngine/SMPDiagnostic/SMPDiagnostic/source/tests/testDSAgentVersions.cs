@@ -35,7 +35,7 @@ SET @OutOfDateAgents = (
 	SELECT COUNT (*)
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE (dsv.Version + '.0') < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '.0/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 	)
 
 --Sets errorLevel based on returned info
@@ -91,7 +91,7 @@ SET @OutOfDateAgents = (
 	SELECT COUNT (*)
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE (dsv.Version + '.0') < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '.0/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 	)
 
 --Sets errorLevel based on returned info
@@ -114,7 +114,7 @@ ELSE
 		,'DS Task Handler Version' = dsv.Version 
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE (dsv.Version + '.0') < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '.0/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 		
 	UNION
 
