@@ -284,9 +284,9 @@ namespace SMPDiag
 				}
 				resultsDataGridView.DataSource = myDataTable.DefaultView;
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-
+				MessageBox.Show(ex.Message);
 			}
 
 			if (myConnection != null && myConnection.State != System.Data.ConnectionState.Closed)

@@ -181,9 +181,9 @@ namespace SMPDiag
                 }
                 this.resultsDataGridView.DataSource = myDataTable.DefaultView;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                System.Windows.Forms.MessageBox.Show(ex.Message);
             }
 
             if (myConnection != null && myConnection.State != System.Data.ConnectionState.Closed)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using SqlServerStandIn;
@@ -72,16 +74,18 @@ namespace SMPDiag.Tests
         }
 
         // Runs open, which shows a dialog of type T modally; the dialog is closed once it shows and is returned.
+        // Forms that were already shown before open are passed over.
         internal static T ShownModally<T>(Action open) where T : Form
         {
             T shown = null;
+            List<Form> before = Application.OpenForms.Cast<Form>().Where(form => form.Visible).ToList();
             using (Timer timer = new Timer { Interval = 50 })
             {
                 timer.Tick += (sender, e) =>
                 {
                     foreach (Form form in Application.OpenForms)
                     {
-                        if (form is T && form.Visible)
+                        if (form is T && form.Visible && !before.Contains(form))
                         {
                             timer.Stop();
                             shown = (T)form;

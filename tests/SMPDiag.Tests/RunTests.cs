@@ -117,13 +117,18 @@ Count
         [Fact]
         public void ErrorAnswerIsCountedUnderCouldNotTest()
         {
-            SqlServerStandIn.TdsServer server = Helpers.StartStandIn("when where name = 'max degree of parallelism'\nerror Invalid object name 'sys.configurations'.\n");
+            SqlServerStandIn.TdsServer server = Helpers.StartStandIn("when where name = 'max degree of parallelism'\nerror Invalid object name 'sys.configurations'.\n\n" +
+                "when SELECT DISTINCT vm.Guid\nerror Invalid object name 'vRM_Virtual_Machine'.\n\nwhen FROM vRM_Virtual_Machine vm\nCount\n2\n");
             SwatToolsForm form = Run();
             cAutoDiagnostic parallelism = Check<cTestParallelismMaxDegree>(form);
             Assert.Equal(eAutoErrorLevel.eTestException, parallelism.getErrorLevel());
             Assert.StartsWith("Unable to complete this test", parallelism.getTestResults());
             Assert.Contains("Invalid object name 'sys.configurations'.", parallelism.getTestResults());
             Assert.Equal(Summary(form), Helpers.Get<Label>(form, "summaryLabel").Text);
+
+            // details whose query fails say so before they open
+            cAutoDiagnostic vm = Check<cTestVMAsRealComputer>(form);
+            Helpers.ShownModally<SQLBehind>(() => Helpers.ShownModally<Form>(() => Helpers.Call(form, "tempLabel_Click", vm.LastLabelUsed, EventArgs.Empty)));
             Helpers.CloseMainWindow(form);
             server.Stop();
         }

@@ -24,7 +24,12 @@ WKS-0102	10.2.0.0	--	--
             DataGridView grid = Helpers.Get<DataGridView>(control, "resultsDataGridView");
             Assert.Equal(new[] { "WKS-0101", "WKS-0102" }, grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].Value));
             Assert.Equal("London", grid.Rows[0].Cells["(Site\\Site Server) Name"].Value);
+
+            // a query that fails says so
+            SqlServerStandIn.TdsServer failing = Helpers.StartStandIn("when WHERE vc.Name LIKE @ComputerName\nerror Invalid object name 'Inv_AeX_AC_TCPIP'.\n");
+            Helpers.ShownModally<Form>(() => Helpers.Get<Button>(control, "button1").PerformClick());
             host.Dispose();
+            failing.Stop();
             server.Stop();
         }
     }
