@@ -5,7 +5,7 @@ namespace SMPDiag
 {
 	public class LoadingDialog : Form
 	{
-		private System.Windows.Forms.Button button1;
+		private System.Windows.Forms.Button cancelButton;
 		private System.Windows.Forms.Label statusLabel;
 
 		protected override void Dispose(bool disposing)
@@ -17,7 +17,7 @@ namespace SMPDiag
 			base.Dispose(disposing);
 		}
 
-		private void button1_Click(object sender, EventArgs e)
+		private void cancelButton_Click(object sender, EventArgs e)
 		{
 			SwatToolsForm.CancelTest();
 		}
@@ -37,19 +37,19 @@ namespace SMPDiag
 		/// </summary>
 		private void InitializeComponent()
 		{
-			this.button1 = new System.Windows.Forms.Button();
+			this.cancelButton = new System.Windows.Forms.Button();
 			this.statusLabel = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
-			// button1
+			// cancelButton
 			// 
-			this.button1.Location = new System.Drawing.Point(94, 42);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(75, 23);
-			this.button1.TabIndex = 0;
-			this.button1.Text = "Cancel";
-			this.button1.UseVisualStyleBackColor = true;
-			this.button1.Click += new System.EventHandler(this.button1_Click);
+			this.cancelButton.Location = new System.Drawing.Point(94, 42);
+			this.cancelButton.Name = "cancelButton";
+			this.cancelButton.Size = new System.Drawing.Size(75, 23);
+			this.cancelButton.TabIndex = 0;
+			this.cancelButton.Text = "Cancel";
+			this.cancelButton.UseVisualStyleBackColor = true;
+			this.cancelButton.Click += new System.EventHandler(this.cancelButton_Click);
 			// 
 			// statusLabel
 			// 
@@ -66,7 +66,7 @@ namespace SMPDiag
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(264, 77);
 			this.Controls.Add(this.statusLabel);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.cancelButton);
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "LoadingDialog";

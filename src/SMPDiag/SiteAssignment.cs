@@ -48,9 +48,9 @@ namespace SMPDiag
             WHERE vc.Name LIKE @ComputerName
             ORDER BY vc.Name, ip.Subnet";
 
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label computerNameLabel;
         private System.Windows.Forms.TextBox computerNametextBox;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button getResultsButton;
         private System.Windows.Forms.DataGridView resultsDataGridView;
         private System.ComponentModel.IContainer components = null;
 
@@ -76,21 +76,21 @@ namespace SMPDiag
         /// </summary>
         private void InitializeComponent()
         {
-            this.label1 = new System.Windows.Forms.Label();
+            this.computerNameLabel = new System.Windows.Forms.Label();
             this.computerNametextBox = new System.Windows.Forms.TextBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this.getResultsButton = new System.Windows.Forms.Button();
             this.resultsDataGridView = new System.Windows.Forms.DataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.resultsDataGridView)).BeginInit();
             this.SuspendLayout();
             // 
-            // label1
+            // computerNameLabel
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(3, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(86, 13);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Computer Name:";
+            this.computerNameLabel.AutoSize = true;
+            this.computerNameLabel.Location = new System.Drawing.Point(3, 9);
+            this.computerNameLabel.Name = "computerNameLabel";
+            this.computerNameLabel.Size = new System.Drawing.Size(86, 13);
+            this.computerNameLabel.TabIndex = 0;
+            this.computerNameLabel.Text = "Computer Name:";
             // 
             // computerNametextBox
             // 
@@ -102,16 +102,16 @@ namespace SMPDiag
             this.computerNametextBox.TabIndex = 1;
             this.computerNametextBox.Text = "%";
             // 
-            // button1
+            // getResultsButton
             // 
-            this.button1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
-            this.button1.Location = new System.Drawing.Point(388, 4);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(75, 23);
-            this.button1.TabIndex = 2;
-            this.button1.Text = "Get Results";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.getResultsButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.getResultsButton.Location = new System.Drawing.Point(388, 4);
+            this.getResultsButton.Name = "getResultsButton";
+            this.getResultsButton.Size = new System.Drawing.Size(75, 23);
+            this.getResultsButton.TabIndex = 2;
+            this.getResultsButton.Text = "Get Results";
+            this.getResultsButton.UseVisualStyleBackColor = true;
+            this.getResultsButton.Click += new System.EventHandler(this.getResultsButton_Click);
             // 
             // resultsDataGridView
             // 
@@ -134,9 +134,9 @@ namespace SMPDiag
             this.BackColor = System.Drawing.SystemColors.Control;
             this.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
             this.Controls.Add(this.resultsDataGridView);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.getResultsButton);
             this.Controls.Add(this.computerNametextBox);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.computerNameLabel);
             this.Name = "SiteAssignment";
             this.Size = new System.Drawing.Size(474, 296);
             this.Load += new System.EventHandler(this.SiteAssignment_Load);
@@ -151,7 +151,7 @@ namespace SMPDiag
             InitializeComponent();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void getResultsButton_Click(object sender, EventArgs e)
         {
             refreshPage();
         }
@@ -174,10 +174,10 @@ namespace SMPDiag
                 command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ComputerName", this.computerNametextBox.Text));
                 System.Data.DataTable myDataTable = new System.Data.DataTable();
 
-                using (System.Data.SqlClient.SqlDataAdapter daHours = new System.Data.SqlClient.SqlDataAdapter())
+                using (System.Data.SqlClient.SqlDataAdapter dataAdapter = new System.Data.SqlClient.SqlDataAdapter())
                 {
-                    daHours.SelectCommand = command;
-                    daHours.Fill(myDataTable);
+                    dataAdapter.SelectCommand = command;
+                    dataAdapter.Fill(myDataTable);
                 }
                 this.resultsDataGridView.DataSource = myDataTable.DefaultView;
             }

@@ -16,12 +16,12 @@ namespace SMPDiag
 
         private System.Windows.Forms.Splitter splitter1;
         private ComboBox errorLevelComboBox;
-        private Label label2;
+        private Label errorLevelLabel;
         public static Color ErrorColor = Color.Maroon;
         private FlowLayoutPanel summaryFlowLayoutPanel;
-        private Timer timer1;
+        private Timer fadeInTimer;
         private FlowLayoutPanel categoriesflowLayoutPanel;
-        private Label label1;
+        private Label categoriesLabel;
         private CheckBox inventoryCheckBox;
         private CheckBox assetCheckBox;
         private CheckBox DSCheckBox;
@@ -41,10 +41,10 @@ namespace SMPDiag
         private PictureBox bottomPictureBox;
         private PictureBox runPictureBox;
         private PictureBox blackLowerLeftPictureBox;
-        private PictureBox pictureBox1;
+        private PictureBox searchPictureBox;
         private PictureBox rightTilePictureBox;
         private PictureBox closePictureBox;
-        private PictureBox pictureBox2;
+        private PictureBox logoPictureBox;
         private DateTime runtime;
         private PictureBox exportPictureBox;
         private FlowLayoutPanel allNoneFlowLayoutPanel;
@@ -68,10 +68,10 @@ namespace SMPDiag
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SwatToolsForm));
             this.splitter1 = new System.Windows.Forms.Splitter();
             this.errorLevelComboBox = new System.Windows.Forms.ComboBox();
-            this.label2 = new System.Windows.Forms.Label();
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this.errorLevelLabel = new System.Windows.Forms.Label();
+            this.fadeInTimer = new System.Windows.Forms.Timer(this.components);
             this.categoriesflowLayoutPanel = new System.Windows.Forms.FlowLayoutPanel();
-            this.label1 = new System.Windows.Forms.Label();
+            this.categoriesLabel = new System.Windows.Forms.Label();
             this.SMPCheckBox = new System.Windows.Forms.CheckBox();
             this.SQLCheckBox = new System.Windows.Forms.CheckBox();
             this.taskCheckBox = new System.Windows.Forms.CheckBox();
@@ -86,7 +86,7 @@ namespace SMPDiag
             this.searchLabel = new System.Windows.Forms.Label();
             this.searchTextBox = new System.Windows.Forms.TextBox();
             this.searchPanel = new System.Windows.Forms.Panel();
-            this.pictureBox1 = new System.Windows.Forms.PictureBox();
+            this.searchPictureBox = new System.Windows.Forms.PictureBox();
             this.resizePictureBox = new System.Windows.Forms.PictureBox();
             this.maximizePictureBox = new System.Windows.Forms.PictureBox();
             this.minimizePictureBox = new System.Windows.Forms.PictureBox();
@@ -98,13 +98,13 @@ namespace SMPDiag
             this.blackLowerLeftPictureBox = new System.Windows.Forms.PictureBox();
             this.rightTilePictureBox = new System.Windows.Forms.PictureBox();
             this.closePictureBox = new System.Windows.Forms.PictureBox();
-            this.pictureBox2 = new System.Windows.Forms.PictureBox();
+            this.logoPictureBox = new System.Windows.Forms.PictureBox();
             this.exportPictureBox = new System.Windows.Forms.PictureBox();
             this.SQLPictureBox = new System.Windows.Forms.PictureBox();
             this.categoriesflowLayoutPanel.SuspendLayout();
             this.allNoneFlowLayoutPanel.SuspendLayout();
             this.searchPanel.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.searchPictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.resizePictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.maximizePictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.minimizePictureBox)).BeginInit();
@@ -115,7 +115,7 @@ namespace SMPDiag
             ((System.ComponentModel.ISupportInitialize)(this.blackLowerLeftPictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.rightTilePictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.closePictureBox)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox2)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.logoPictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.exportPictureBox)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.SQLPictureBox)).BeginInit();
             this.SuspendLayout();
@@ -137,28 +137,28 @@ namespace SMPDiag
             this.errorLevelComboBox.TabIndex = 2;
             this.errorLevelComboBox.SelectedIndexChanged += new System.EventHandler(this.errorLevelComboBox_SelectedIndexChanged);
             // 
-            // label2
+            // errorLevelLabel
             // 
-            this.label2.AutoSize = true;
-            this.label2.BackColor = System.Drawing.Color.Transparent;
-            this.label2.ForeColor = System.Drawing.Color.White;
-            this.label2.Location = new System.Drawing.Point(457, 11);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(69, 13);
-            this.label2.TabIndex = 1;
-            this.label2.Text = "Result Level:";
+            this.errorLevelLabel.AutoSize = true;
+            this.errorLevelLabel.BackColor = System.Drawing.Color.Transparent;
+            this.errorLevelLabel.ForeColor = System.Drawing.Color.White;
+            this.errorLevelLabel.Location = new System.Drawing.Point(457, 11);
+            this.errorLevelLabel.Name = "errorLevelLabel";
+            this.errorLevelLabel.Size = new System.Drawing.Size(69, 13);
+            this.errorLevelLabel.TabIndex = 1;
+            this.errorLevelLabel.Text = "Result Level:";
             // 
-            // timer1
+            // fadeInTimer
             // 
-            this.timer1.Interval = 30;
-            this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+            this.fadeInTimer.Interval = 30;
+            this.fadeInTimer.Tick += new System.EventHandler(this.fadeInTimer_Tick);
             // 
             // categoriesflowLayoutPanel
             // 
             this.categoriesflowLayoutPanel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left)));
             this.categoriesflowLayoutPanel.BackColor = System.Drawing.Color.White;
-            this.categoriesflowLayoutPanel.Controls.Add(this.label1);
+            this.categoriesflowLayoutPanel.Controls.Add(this.categoriesLabel);
             this.categoriesflowLayoutPanel.Controls.Add(this.SMPCheckBox);
             this.categoriesflowLayoutPanel.Controls.Add(this.SQLCheckBox);
             this.categoriesflowLayoutPanel.Controls.Add(this.taskCheckBox);
@@ -173,19 +173,19 @@ namespace SMPDiag
             this.categoriesflowLayoutPanel.Size = new System.Drawing.Size(118, 390);
             this.categoriesflowLayoutPanel.TabIndex = 9;
             // 
-            // label1
+            // categoriesLabel
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            this.categoriesLabel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label1.AutoSize = true;
-            this.label1.BackColor = System.Drawing.Color.Transparent;
-            this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.label1.Location = new System.Drawing.Point(3, 0);
-            this.label1.Name = "label1";
-            this.label1.Padding = new System.Windows.Forms.Padding(20, 5, 5, 5);
-            this.label1.Size = new System.Drawing.Size(112, 27);
-            this.label1.TabIndex = 10;
-            this.label1.Text = "Categories";
+            this.categoriesLabel.AutoSize = true;
+            this.categoriesLabel.BackColor = System.Drawing.Color.Transparent;
+            this.categoriesLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.categoriesLabel.Location = new System.Drawing.Point(3, 0);
+            this.categoriesLabel.Name = "categoriesLabel";
+            this.categoriesLabel.Padding = new System.Windows.Forms.Padding(20, 5, 5, 5);
+            this.categoriesLabel.Size = new System.Drawing.Size(112, 27);
+            this.categoriesLabel.TabIndex = 10;
+            this.categoriesLabel.Text = "Categories";
             // 
             // SMPCheckBox
             // 
@@ -349,7 +349,7 @@ namespace SMPDiag
             // searchPanel
             // 
             this.searchPanel.BackColor = System.Drawing.Color.Transparent;
-            this.searchPanel.Controls.Add(this.pictureBox1);
+            this.searchPanel.Controls.Add(this.searchPictureBox);
             this.searchPanel.Controls.Add(this.searchTextBox);
             this.searchPanel.Controls.Add(this.searchLabel);
             this.searchPanel.Enabled = false;
@@ -358,17 +358,17 @@ namespace SMPDiag
             this.searchPanel.Size = new System.Drawing.Size(223, 28);
             this.searchPanel.TabIndex = 0;
             // 
-            // pictureBox1
+            // searchPictureBox
             // 
-            this.pictureBox1.BackColor = System.Drawing.Color.Transparent;
-            this.pictureBox1.BackgroundImage = global::SMPDiag.Properties.Resources.search;
-            this.pictureBox1.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
-            this.pictureBox1.Location = new System.Drawing.Point(46, 5);
-            this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.Size = new System.Drawing.Size(20, 20);
-            this.pictureBox1.TabIndex = 119;
-            this.pictureBox1.TabStop = false;
-            this.pictureBox1.Click += new System.EventHandler(this.pictureBox1_Click_1);
+            this.searchPictureBox.BackColor = System.Drawing.Color.Transparent;
+            this.searchPictureBox.BackgroundImage = global::SMPDiag.Properties.Resources.search;
+            this.searchPictureBox.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
+            this.searchPictureBox.Location = new System.Drawing.Point(46, 5);
+            this.searchPictureBox.Name = "searchPictureBox";
+            this.searchPictureBox.Size = new System.Drawing.Size(20, 20);
+            this.searchPictureBox.TabIndex = 119;
+            this.searchPictureBox.TabStop = false;
+            this.searchPictureBox.Click += new System.EventHandler(this.searchPictureBox_Click);
             // 
             // resizePictureBox
             // 
@@ -396,7 +396,7 @@ namespace SMPDiag
             this.maximizePictureBox.Size = new System.Drawing.Size(30, 20);
             this.maximizePictureBox.TabIndex = 109;
             this.maximizePictureBox.TabStop = false;
-            this.maximizePictureBox.Click += new System.EventHandler(this.pictureBox1_Click);
+            this.maximizePictureBox.Click += new System.EventHandler(this.maximizePictureBox_Click);
             this.maximizePictureBox.MouseEnter += new System.EventHandler(this.maximizePictureBox_MouseEnter);
             this.maximizePictureBox.MouseLeave += new System.EventHandler(this.maximizePictureBox_MouseLeave);
             // 
@@ -523,16 +523,16 @@ namespace SMPDiag
             this.closePictureBox.MouseEnter += new System.EventHandler(this.closePictureBox_MouseEnter);
             this.closePictureBox.MouseLeave += new System.EventHandler(this.closePictureBox_MouseLeave);
             // 
-            // pictureBox2
+            // logoPictureBox
             // 
-            this.pictureBox2.BackColor = System.Drawing.Color.Transparent;
-            this.pictureBox2.BackgroundImage = global::SMPDiag.Properties.Resources.Diag_Tool_Logo;
-            this.pictureBox2.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
-            this.pictureBox2.Location = new System.Drawing.Point(44, 227);
-            this.pictureBox2.Name = "pictureBox2";
-            this.pictureBox2.Size = new System.Drawing.Size(141, 60);
-            this.pictureBox2.TabIndex = 118;
-            this.pictureBox2.TabStop = false;
+            this.logoPictureBox.BackColor = System.Drawing.Color.Transparent;
+            this.logoPictureBox.BackgroundImage = global::SMPDiag.Properties.Resources.Diag_Tool_Logo;
+            this.logoPictureBox.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
+            this.logoPictureBox.Location = new System.Drawing.Point(44, 227);
+            this.logoPictureBox.Name = "logoPictureBox";
+            this.logoPictureBox.Size = new System.Drawing.Size(141, 60);
+            this.logoPictureBox.TabIndex = 118;
+            this.logoPictureBox.TabStop = false;
             // 
             // exportPictureBox
             // 
@@ -581,10 +581,10 @@ namespace SMPDiag
             this.Controls.Add(this.summaryFlowLayoutPanel);
             this.Controls.Add(this.errorLevelComboBox);
             this.Controls.Add(this.runPictureBox);
-            this.Controls.Add(this.pictureBox2);
+            this.Controls.Add(this.logoPictureBox);
             this.Controls.Add(this.categoriesflowLayoutPanel);
             this.Controls.Add(this.searchPanel);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.errorLevelLabel);
             this.Controls.Add(this.bottomPictureBox);
             this.Controls.Add(this.blackLowerLeftPictureBox);
             this.Controls.Add(this.SQLPictureBox);
@@ -609,7 +609,7 @@ namespace SMPDiag
             this.allNoneFlowLayoutPanel.ResumeLayout(false);
             this.searchPanel.ResumeLayout(false);
             this.searchPanel.PerformLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.searchPictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.resizePictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.maximizePictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.minimizePictureBox)).EndInit();
@@ -620,7 +620,7 @@ namespace SMPDiag
             ((System.ComponentModel.ISupportInitialize)(this.blackLowerLeftPictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.rightTilePictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.closePictureBox)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox2)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.logoPictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.exportPictureBox)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.SQLPictureBox)).EndInit();
             this.ResumeLayout(false);
@@ -672,7 +672,7 @@ namespace SMPDiag
             this.SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
             this.UpdateStyles();
             summaryFlowLayoutPanel.Focus();
-            timer1.Enabled = true;
+            fadeInTimer.Enabled = true;
             defaultCursor = Cursor.Current;
         }
 
@@ -974,9 +974,9 @@ namespace SMPDiag
             summaryFlowLayoutPanel.VerticalScroll.Value = 0;
             summaryFlowLayoutPanel.HorizontalScroll.Value = 0;
             summaryFlowLayoutPanel.Controls.Clear();
-            Label temp = new Label();
-            temp.Height = 7;
-            summaryFlowLayoutPanel.Controls.Add(temp);
+            Label spacer = new Label();
+            spacer.Height = 7;
+            summaryFlowLayoutPanel.Controls.Add(spacer);
             testNumber = 0;
             testSummaryShownCount = 0;
             exportResults = String.Empty;
@@ -1009,9 +1009,9 @@ namespace SMPDiag
 
             cMyTestLabel results = new cMyTestLabel(test);
             Label kbArticle = new Label();
-            results.Click +=new EventHandler(tempLabel_Click);
-            results.MouseEnter += new EventHandler(tempLabel_MouseEnter);
-            results.MouseLeave += new EventHandler(tempLabel_MouseLeave);
+            results.Click +=new EventHandler(resultsLabel_Click);
+            results.MouseEnter += new EventHandler(resultsLabel_MouseEnter);
+            results.MouseLeave += new EventHandler(resultsLabel_MouseLeave);
             detailsToolTip.SetToolTip(results, "DETAILS");
             detailsToolTip.InitialDelay = 2;
             test.LastLabelUsed = results;
@@ -1020,7 +1020,7 @@ namespace SMPDiag
             kbArticle.AutoSize = true;
             if (test.getKB() != String.Empty)
             {
-                kbArticle.Click += new EventHandler(testLabel_Click);
+                kbArticle.Click += new EventHandler(kbArticle_Click);
                 kbArticle.Font = new Font(kbArticle.Font, FontStyle.Underline);
             }
             results.Text = String.Format("[{0}]  {1}", test.getID(), test.getTestResults());
@@ -1085,26 +1085,26 @@ namespace SMPDiag
            
         }
 
-        void tempLabel_MouseEnter(object sender, EventArgs e)
+        void resultsLabel_MouseEnter(object sender, EventArgs e)
         {
             try
             {
-                Label temp = (Label)sender;
-                temp.Font = new Font(temp.Font, FontStyle.Underline);
+                Label label = (Label)sender;
+                label.Font = new Font(label.Font, FontStyle.Underline);
             }
             catch { }
         }
-        void tempLabel_MouseLeave(object sender, EventArgs e)
+        void resultsLabel_MouseLeave(object sender, EventArgs e)
         {
             try
             {
-                Label temp = (Label)sender;
-                temp.Font = new Font(temp.Font, FontStyle.Regular);
+                Label label = (Label)sender;
+                label.Font = new Font(label.Font, FontStyle.Regular);
             }
             catch { }
         }
         
-        void tempLabel_Click(object sender, EventArgs e)
+        void resultsLabel_Click(object sender, EventArgs e)
         {
             if (sender is cMyTestLabel)
             {
@@ -1129,7 +1129,7 @@ namespace SMPDiag
             }
         }
 
-        void testLabel_Click(object sender, EventArgs e)
+        void kbArticle_Click(object sender, EventArgs e)
         {
             try
             {
@@ -1276,12 +1276,12 @@ namespace SMPDiag
             SearchTests(searchTextBox.Text);
         }
         
-        private void timer1_Tick(object sender, EventArgs e)
+        private void fadeInTimer_Tick(object sender, EventArgs e)
         {
             this.Opacity += 0.05;
             if (this.Opacity >= 1.0)
             {
-                timer1.Enabled = false;
+                fadeInTimer.Enabled = false;
             }
         }
 
@@ -1338,7 +1338,7 @@ namespace SMPDiag
             Cursor.Current = defaultCursor;
         }
 
-        private void pictureBox1_Click(object sender, EventArgs e)
+        private void maximizePictureBox_Click(object sender, EventArgs e)
         {
             SwitchMaximized();
         }
@@ -1378,7 +1378,7 @@ namespace SMPDiag
             }
         }
 
-        private void pictureBox1_Click_1(object sender, EventArgs e)
+        private void searchPictureBox_Click(object sender, EventArgs e)
         {
             SearchTests(searchTextBox.Text);
         }

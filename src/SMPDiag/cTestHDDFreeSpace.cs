@@ -31,13 +31,13 @@ namespace SMPDiag
                 {
                     if (d.IsReady && d.TotalSize>0)
                     {
-                        double x = (((double)d.TotalFreeSpace) / d.TotalSize);
-                        if (x <= 0.1 || d.TotalFreeSpace < gigNeeded)
+                        double freeRatio = (((double)d.TotalFreeSpace) / d.TotalSize);
+                        if (freeRatio <= 0.1 || d.TotalFreeSpace < gigNeeded)
                         {
                             if (d.DriveType == System.IO.DriveType.Fixed
                                 && !d.Name.ToLower().Contains("a:"))
                             {
-                                testResults += String.Format("{0} {2:n0} GB {1:n0}% free; ", d.Name, x * 100, d.TotalFreeSpace / gig);
+                                testResults += String.Format("{0} {2:n0} GB {1:n0}% free; ", d.Name, freeRatio * 100, d.TotalFreeSpace / gig);
                                 resultCount += 1;
                             }
                         }

@@ -33,10 +33,10 @@ namespace SMPDiag
 
 					}
 
-					long advergitCount = long.Parse(reader[1].ToString());
+					long advCount = long.Parse(reader[1].ToString());
 
-					this.errorLevel = ((advergitCount > 50) ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information);
-					this.testResults = string.Format("Average patches per policy: {0:n0}", advergitCount);
+					this.errorLevel = ((advCount > 50) ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information);
+					this.testResults = string.Format("Average patches per policy: {0:n0}", advCount);
 
 					break;
 				}

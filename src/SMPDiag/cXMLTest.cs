@@ -20,9 +20,9 @@ namespace SMPDiag
 		private List<Operator> operatorList = new List<Operator>();
 
 
-		public cXMLTest(string xmlFileName)
+		public cXMLTest(string XML)
 		{
-            ParseXML(xmlFileName);
+            ParseXML(XML);
             baseSQlQuery = SQlQuery;
             baseDetailsSQlQuery = detailsSQlQuery;
 		}

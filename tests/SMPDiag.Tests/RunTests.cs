@@ -91,7 +91,7 @@ Count
             Assert.Equal(new[] { "1", "SMPDiag.cTestVMAsRealComputer", vm.getTestResults() }, new[] { vmLine[2], vmLine[4], vmLine[5] });
 
             // a click on a result opens its details, with the rows of its details SQL
-            SQLBehind details = Helpers.ShownModally<SQLBehind>(() => Helpers.Call(form, "tempLabel_Click", vm.LastLabelUsed, EventArgs.Empty));
+            SQLBehind details = Helpers.ShownModally<SQLBehind>(() => Helpers.Call(form, "resultsLabel_Click", vm.LastLabelUsed, EventArgs.Empty));
             Assert.Equal(vm.getSQLDetails(), details.detailsSQLTextBox.Text);
             Assert.Equal(new[] { "WKS-0101", "WKS-0102" }, details.resultsDataGridView.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[1].Value));
             Helpers.CloseMainWindow(form);
@@ -128,7 +128,7 @@ Count
 
             // details whose query fails say so before they open
             cAutoDiagnostic vm = Check<cTestVMAsRealComputer>(form);
-            Helpers.ShownModally<SQLBehind>(() => Helpers.ShownModally<Form>(() => Helpers.Call(form, "tempLabel_Click", vm.LastLabelUsed, EventArgs.Empty)));
+            Helpers.ShownModally<SQLBehind>(() => Helpers.ShownModally<Form>(() => Helpers.Call(form, "resultsLabel_Click", vm.LastLabelUsed, EventArgs.Empty)));
             Helpers.CloseMainWindow(form);
             server.Stop();
         }

@@ -19,7 +19,7 @@ WKS-0102	10.2.0.0	--	--
             host.Controls.Add(control);
             host.Show();
             Helpers.Get<TextBox>(control, "computerNametextBox").Text = "WKS%";
-            Helpers.Get<Button>(control, "button1").PerformClick();
+            Helpers.Get<Button>(control, "getResultsButton").PerformClick();
 
             DataGridView grid = Helpers.Get<DataGridView>(control, "resultsDataGridView");
             Assert.Equal(new[] { "WKS-0101", "WKS-0102" }, grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].Value));
@@ -27,7 +27,7 @@ WKS-0102	10.2.0.0	--	--
 
             // a query that fails says so
             SqlServerStandIn.TdsServer failing = Helpers.StartStandIn("when WHERE vc.Name LIKE @ComputerName\nerror Invalid object name 'Inv_AeX_AC_TCPIP'.\n");
-            Helpers.ShownModally<Form>(() => Helpers.Get<Button>(control, "button1").PerformClick());
+            Helpers.ShownModally<Form>(() => Helpers.Get<Button>(control, "getResultsButton").PerformClick());
             host.Dispose();
             failing.Stop();
             server.Stop();
