@@ -760,7 +760,7 @@ namespace SMPDiag
                     createTests();
                 }
 
-                for (int i = 0; i <= 7; i++)
+                for (int i = 0; i <= (int)eTestCategory.NONE; i++)
                 {
                     foreach (cAutoDiagnostic test in testList)
                     {
@@ -1236,13 +1236,11 @@ namespace SMPDiag
         {
             if (testList.Count > 0)
             {
-                cAutoDiagnostic test;
                 bool display;
                 if (searchText == String.Empty)
                 {
-                    foreach (cAutoDiagnostic test2 in testList)
+                    foreach (cAutoDiagnostic test in testList)
                     {
-                        test = test2;
                         if (test.LastLabelUsed != null)
                         {
                             test.LastLabelUsed.BackColor = Color.Transparent;
@@ -1252,9 +1250,8 @@ namespace SMPDiag
                 else
                 {
                     searchText = searchText.ToLower();
-                    foreach (cAutoDiagnostic test2 in testList)
+                    foreach (cAutoDiagnostic test in testList)
                     {
-                        test = test2;
                         display = test.getTestDetails().ToLower().Contains(searchText)
                             || test.getTestResults().ToLower().Contains(searchText)
                             || test.GetSQL().ToLower().Contains(searchText)

@@ -44,7 +44,7 @@ WHERE ls.LicenseInUseCount > 0 AND 100 * (cast (ls.LicenseInUseCount as float) /
                 cleanUpSQLConnection();
 
                 errorLevel = resultCount > 0 ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information;
-                testResults = String.Format(String.Format("Solutions using {0:n0}% licenses: {1:n0}", percentConcern, resultCount));
+                testResults = String.Format("Solutions using {0:n0}% licenses: {1:n0}", percentConcern, resultCount);
             }
             catch (Exception e)
             {

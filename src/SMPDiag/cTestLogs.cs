@@ -12,7 +12,6 @@ namespace SMPDiag
             setKB(KB);
             this.category = category;
             this.logTextToSearchFor = logTextToSearchFor;
-            this.category = category;
             setAdditionalTestInfo(TempAdditionalTestInfo);
         }
 

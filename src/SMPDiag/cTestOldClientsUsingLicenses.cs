@@ -49,7 +49,7 @@ WHERE (old.CheckIn < GETDATE() - @DateThreshold)";
                 cleanUpSQLConnection();
 
                 errorLevel = resultCount > 0 ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information;
-                testResults = String.Format(String.Format("Inactive agents using licenses: {0:n0} ", resultCount));
+                testResults = String.Format("Inactive agents using licenses: {0:n0} ", resultCount);
             }
             catch (Exception e)
             {

@@ -29,7 +29,6 @@ namespace SMPDiag
 
 		private void ParseXML(string XML)
 		{
-            StringBuilder output = new StringBuilder();
             using (XmlReader reader = XmlReader.Create(new StringReader(XML)))
             {
                 while (reader.Read())
@@ -108,11 +107,11 @@ namespace SMPDiag
 					// handle the additional thresholds
 					foreach (Operator testOp in operatorList)
 					{
-						if ((int)errorLevel > (int)testOp.errorlevel)
+						if (errorLevel > testOp.errorlevel)
 						{
 							double val1 = 0.0;
 							double val2 = 0.0;
-							bool isNumber = double.TryParse(reader[testOp.alias].ToString(), out val1) && double.TryParse(testOp.threshold.ToString(), out val2);
+							bool isNumber = double.TryParse(reader[testOp.alias].ToString(), out val1) && double.TryParse(testOp.threshold, out val2);
 							if (!isNumber) // not a number
 							{
 								if (testOp.type == eOperatorType.eEqual || testOp.type == eOperatorType.eNotEqual)
