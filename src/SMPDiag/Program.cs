@@ -17,8 +17,9 @@ namespace SMPDiag
             {
                 Application.Run(new SwatToolsForm());
             }
-            catch (Exception)
+            catch (Exception ex)
              {
+                MessageBox.Show(ex.Message);
              }
         }
     }

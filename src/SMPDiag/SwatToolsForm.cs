@@ -819,9 +819,9 @@ namespace SMPDiag
                 }
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-               
+                MessageBox.Show("An exception occured while running one of the summary tests: " + ex.Message);
             }
             
             foreach (cAutoDiagnostic test in testList)
@@ -961,7 +961,14 @@ namespace SMPDiag
             {
                 foreach (String xmlTestFile in Directory.GetFiles(xmlTestsFolder, "*.xml"))
                 {
-                    testList.Add(new cXMLTest(File.ReadAllText(xmlTestFile)));
+                    try
+                    {
+                        testList.Add(new cXMLTest(File.ReadAllText(xmlTestFile)));
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(String.Format("Unable to load the test \"{0}\": {1}", xmlTestFile, ex.Message));
+                    }
                 }
             }
 
@@ -1167,12 +1174,12 @@ namespace SMPDiag
             if (loaded && exportResults != String.Empty)
             {
                 saveFileDialog.FileName = String.Format("SMPDiag_results_{0}_{1}", DatabaseSettings.SMPName, DateTime.Now.ToString("yyyy-MM-dd"));
-                StreamWriter file;
                 if (saveFileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    file = File.CreateText(saveFileDialog.FileName);
-                    file.Write(exportResults);
-                    file.Close();
+                    using (StreamWriter file = File.CreateText(saveFileDialog.FileName))
+                    {
+                        file.Write(exportResults);
+                    }
                     testExported = true;
                 }
             }

@@ -41,9 +41,8 @@ This is testing to see if any of the following are broken out into a seperate ap
                     //  the EnumAppsInPool method.
                     if ("IIsApplicationPool" == appPool.SchemaClassName)
                     {
-                        found = true;
-
                         object[] Return = (object[])appPool.Invoke("EnumAppsInPool", null);
+                        found = true;
 
                         //  Check each application in the pool.
                         foreach (string Command in Return)

@@ -70,9 +70,10 @@ namespace SMPDiag
 				openSQLConnection();
 				command.CommandText = SQlQuery;
 				reader = command.ExecuteReader();
+				sitesWithoutASite = 0;
 				while (reader.Read())
 				{
-					sitesWithoutASite = Int64.Parse(reader[0].ToString());
+					sitesWithoutASite += Int64.Parse(reader[0].ToString());
 				}
 				cleanUpSQLConnection();
 

@@ -15,10 +15,10 @@ namespace SMPDiag
         }
 
         const string SQlQuery =
-"DECLARE @badImages INT\r\nDECLARE @errorLevel INT\r\n\r\nSET @badImages =\r\n(\r\nSELECT COUNT(*)--rir.Name\r\n\tFROM Inv_Image_Resource_Component irc\r\n\t\tJOIN RM_ResourceImage_Resource rir ON rir.Guid = irc._ResourceGuid\r\n\tWHERE NOT (irc.OsType like 'Windows%' OR irc.OsType like 'Linux%')\r\n\t\tAND rir.Deleted = 0\r\n)\r\n\r\nSET @errorLevel =\r\n(\r\n\tCASE\r\n\t\tWHEN @badImages > 0\r\n\t\t\tTHEN 1\r\n\t\tELSE 2\r\n\tEND\r\n)\r\n\r\nSELECT\r\n\t 'summary' = 'Images with unknown OS Type: ' + CAST(@badImages AS VARCHAR)\r\n\t,'errorLevel' = @errorLevel";
+"DECLARE @badImages INT\r\nDECLARE @errorLevel INT\r\n\r\nSET @badImages =\r\n(\r\nSELECT COUNT(*)--rir.Name\r\n\tFROM Inv_Image_Resource_Component irc\r\n\t\tJOIN RM_ResourceImage_Resource rir ON rir.Guid = irc._ResourceGuid\r\n\tWHERE NOT (irc.OsType like 'Windows%' OR irc.OsType like 'Linux%')\r\n\t\tAND rir.Deleted = 0\r\n\t\tAND irc.ImageType = 1\r\n)\r\n\r\nSET @errorLevel =\r\n(\r\n\tCASE\r\n\t\tWHEN @badImages > 0\r\n\t\t\tTHEN 1\r\n\t\tELSE 2\r\n\tEND\r\n)\r\n\r\nSELECT\r\n\t 'summary' = 'Images with unknown OS Type: ' + CAST(@badImages AS VARCHAR)\r\n\t,'errorLevel' = @errorLevel";
 
         const string detailsSQlQuery =
-"SELECT\r\n 'Image Name' = rir.Name\r\n,'OS' = irc.OsType\r\n,'Image Tool' = irc.ImageTool\r\n,'Created Date' = rir.CreatedDate\r\n,'Guid' = rir.Guid\r\n,'Package Guid' = irc.PackageGuid\r\n\tFROM Inv_Image_Resource_Component irc\r\n\t\tJOIN RM_ResourceImage_Resource rir ON rir.Guid = irc._ResourceGuid\r\n\tWHERE NOT (irc.OsType like 'Windows %' OR irc.OsType like 'Linux%') --Image type isn't Windows or Linux\r\n\t\tAND rir.Deleted = 0 --Not deleted\r\n\t\tAND irc.ImageType = 1 --Disk Image";
+"SELECT\r\n 'Image Name' = rir.Name\r\n,'OS' = irc.OsType\r\n,'Image Tool' = irc.ImageTool\r\n,'Created Date' = rir.CreatedDate\r\n,'Guid' = rir.Guid\r\n,'Package Guid' = irc.PackageGuid\r\n\tFROM Inv_Image_Resource_Component irc\r\n\t\tJOIN RM_ResourceImage_Resource rir ON rir.Guid = irc._ResourceGuid\r\n\tWHERE NOT (irc.OsType like 'Windows%' OR irc.OsType like 'Linux%') --Image type isn't Windows or Linux\r\n\t\tAND rir.Deleted = 0 --Not deleted\r\n\t\tAND irc.ImageType = 1 --Disk Image";
 
         override internal cAutoDiagnostic runTest()
         {

@@ -35,16 +35,16 @@ SET @OutOfDateServers = (
 	SELECT COUNT (*)
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE dsv.Version < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 	)
 
 SET @errorLevel = (
 	CASE
+		WHEN @CurrentDSVersion IS NULL
+			THEN '1'
 		WHEN @OutOfDateServers = 0
 			THEN '2'
 		WHEN @OutOfDateServers > 0
-			THEN '1'
-		WHEN @CurrentDSVersion = NULL
 			THEN '1'
 	END
 	)
@@ -88,7 +88,7 @@ SET @OutOfDateServers = (
 	SELECT COUNT (*)
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE dsv.Version < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 	)
 
 SET @errorLevel = (
@@ -111,7 +111,7 @@ ELSE
 		,'DS Task Handler Version' = dsv.Version 
 		FROM @DSVersions dsv
 			JOIN vRM_Computer_Item vci ON vci.Guid = dsv.[Resource GUID]
-		WHERE dsv.Version < @CurrentDSVersion
+		WHERE CAST ('/' + dsv.Version + '/' AS hierarchyid) < CAST ('/' + @CurrentDSVersion + '/' AS hierarchyid)
 		
 	UNION
 		

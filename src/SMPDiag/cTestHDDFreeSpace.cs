@@ -32,7 +32,7 @@ namespace SMPDiag
                     if (d.IsReady && d.TotalSize>0)
                     {
                         double freeRatio = (((double)d.TotalFreeSpace) / d.TotalSize);
-                        if (freeRatio <= 0.1 || d.TotalFreeSpace < gigNeeded)
+                        if (freeRatio <= percent || d.TotalFreeSpace < gigNeeded)
                         {
                             if (d.DriveType == System.IO.DriveType.Fixed
                                 && !d.Name.ToLower().Contains("a:"))

@@ -42,7 +42,7 @@ join ResourceAssociation ra on ra.ChildResourceGuid = vc.Guid
       and ra.ResourceAssociationTypeGuid = '5F00E96B-93F3-41F0-94A7-7DBBB8AEF841'--Site Service To Computer
 join vRM_PackageService ps on ps.Guid = ra.ParentResourceGuid
 group by vc.Name
-having round (cast ((CASE WHEN count (case when sp.status = 'Ready' then 1 end) = 0 then 1 else count (case when sp.status = 'Ready' then 1 end) end) as float) / cast (COUNT (sp.Status) as float) * 100 ,2) < 95
+having round (cast ((CASE WHEN count (case when sp.status = 'Ready' then 1 end) = 0 then 0 else count (case when sp.status = 'Ready' then 1 end) end) as float) / cast (COUNT (sp.Status) as float) * 100 ,2) < 95
 order by 1";
         #endregion
 

@@ -36,7 +36,8 @@ namespace SMPDiag
 					long advCount = long.Parse(reader[1].ToString());
 
 					this.errorLevel = ((advCount > 50) ? eAutoErrorLevel.Verify : eAutoErrorLevel.Information);
-					this.testResults = string.Format("Average patches per policy: {0:n0}", advCount);
+					if (reader["summary"] == DBNull.Value)
+						this.testResults = string.Format("Average patches per policy: {0:n0}", advCount);
 
 					break;
 				}

@@ -9,7 +9,7 @@ namespace SMPDiag
 set @Time = 
 ( 
 SELECT cast (datediff (MINUTE, sqlserver_start_time, GETDATE ()) as float) / 10080 -- 10080 minites in a week
-+ cast (datepart (MILLISECOND, 1) as float) -- Add one millisecond to protect from divide by zero
++ 1 / cast (604800000 as float) -- Add one millisecond to protect from divide by zero
 FROM sys.dm_os_sys_info
 )
 
@@ -35,7 +35,7 @@ WHERE a.[Total User Cost (Weighted)] > 10000000
 set @Time = 
 ( 
 SELECT cast (datediff (MINUTE, sqlserver_start_time, GETDATE ()) as float) / 10080 -- 10080 minites in a week
-+ cast (datepart (MILLISECOND, 1) as float) -- Add one millisecond to protect from divide by zero
++ 1 / cast (604800000 as float) -- Add one millisecond to protect from divide by zero
 FROM sys.dm_os_sys_info
 )
 

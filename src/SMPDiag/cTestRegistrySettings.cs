@@ -37,31 +37,31 @@ namespace SMPDiag
                 if (rk != null)
                 {
 
-                    if (bool.Parse(rk.GetValue("BlockClientMessages").ToString()))
+                    if (bool.Parse(rk.GetValue("BlockClientMessages", false).ToString()))
                     {
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("BlockClientMessages enabled.  ");
                     }
 
-                    if (bool.Parse(rk.GetValue("FlushAgentEvents").ToString()))
+                    if (bool.Parse(rk.GetValue("FlushAgentEvents", false).ToString()))
                     {
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("FlushAgentEvents enabled.  ");
                     }
 
-                    if (int.Parse(rk.GetValue("PauseActivities").ToString()) > 0)
+                    if (int.Parse(rk.GetValue("PauseActivities", 0).ToString()) > 0)
                     {
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("PauseActivities enabled.   ");
                     }
 
-                    if (int.Parse(rk.GetValue("PauseNSMessaging").ToString()) > 0)
+                    if (int.Parse(rk.GetValue("PauseNSMessaging", 0).ToString()) > 0)
                     {
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("PauseNSMessaging enabled.   ");
                     }
 
-                    if (int.Parse(rk.GetValue("PauseTaskManagers").ToString()) > 0)
+                    if (int.Parse(rk.GetValue("PauseTaskManagers", 0).ToString()) > 0)
                     {
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("PauseTaskManagers enabled.   ");

@@ -16,7 +16,7 @@ SET @CurrentTaskVersionBuild = (
 SELECT COUNT(*)
 	FROM Inv_Client_Task_Resources ctr
 		JOIN Inv_AeX_AC_Client_Agent aca on aca._ResourceGuid = ctr._ResourceGuid
-	WHERE ([Agent Name] = 'Altiris Client Task Agent') AND (aca.[Product Version] < @CurrentTaskVersionBuild)";
+	WHERE ([Agent Name] = 'Altiris Client Task Agent') AND (CAST ('/' + aca.[Product Version] + '/' AS hierarchyid) < CAST ('/' + @CurrentTaskVersionBuild + '/' AS hierarchyid))";
         private const string detailsSQlQuery =
 @"DECLARE @CurrentTaskVersionBuild nvarchar(12)
 SET @CurrentTaskVersionBuild = (
@@ -29,7 +29,7 @@ SELECT aca.[Product Version] AS [Agent Verion]
 , COUNT(ctr._ResourceGuid) AS [Number of Agents]
 	FROM Inv_Client_Task_Resources ctr
 		JOIN Inv_AeX_AC_Client_Agent aca on aca._ResourceGuid = ctr._ResourceGuid
-	WHERE ([Agent Name] = 'Altiris Client Task Agent') AND (aca.[Product Version] < @CurrentTaskVersionBuild)
+	WHERE ([Agent Name] = 'Altiris Client Task Agent') AND (CAST ('/' + aca.[Product Version] + '/' AS hierarchyid) < CAST ('/' + @CurrentTaskVersionBuild + '/' AS hierarchyid))
 	GROUP BY aca.[Product Version]";
         private long resultCount = 0;
         public cTestTaskAgentVersion()

@@ -51,10 +51,12 @@ namespace SMPDiag
 
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\altiris\eXpress\Event Logging\LogFile");
-                if (rk != null)
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\altiris\eXpress\Event Logging\LogFile"))
                 {
-                    nsLogSeverity = int.Parse (rk.GetValue("Severity").ToString());
+                    if (rk != null)
+                    {
+                        nsLogSeverity = int.Parse (rk.GetValue("Severity").ToString());
+                    }
                 }
             }
             catch (Exception)

@@ -30,18 +30,18 @@ namespace SMPDiag
                 while (reader.Read())
                 {
                     //Check to see if errorLevel return is blank
-                    if (reader["errorLevel"] != null)
+                    if (reader["errorLevel"] != DBNull.Value)
                     {
                         errorLevel = (eAutoErrorLevel)Int32.Parse(reader["errorLevel"].ToString());
                     }
                     //get error level from raw count and set an "or" criteria
                     else
                     {
-                        resultCount = Int64.Parse(reader["errorlevel"].ToString());
+                        resultCount = Int64.Parse(reader[0].ToString());
                         errorLevel = (resultCount > 0) ? eAutoErrorLevel.Action : eAutoErrorLevel.Information;
                     }
                     //Construct summary string if it isn't specified in the query
-                    if (reader["summary"] != null)
+                    if (reader["summary"] != DBNull.Value)
                     {
                         testResults = reader["summary"].ToString();
                     }

@@ -81,6 +81,7 @@ namespace SMPDiag
                     }
                     catch (Exception exception)
                     {
+                        throw;
                     }
                 }
             }

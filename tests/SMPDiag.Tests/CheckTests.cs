@@ -65,7 +65,7 @@ namespace SMPDiag.Tests
             new object[] { typeof(cTestPatchAgentsOutOfVersion), "Count\n4", "Verify", "Out of date Software Update plug-ins: 4" },
             new object[] { typeof(cTestPatchAssesmentScanPackage), "Summary\terrorlevel\nAssessment scan package: Not Ready\t1", "Verify", "Assessment scan package: Not Ready" },
             new object[] { typeof(cTestPatchFilterTargetMembership), "Summary\terrorlevel\nPatch Targets\\Filters with 0 Membership: 2\t1", "Verify", "Patch Targets\\Filters with 0 Membership: 2" },
-            new object[] { typeof(cTestPatchAveragePatchesPerPolicy), "summary\tAverage\nTotal Policies: 3, Total Advertisements: 180, Average Per Policy:60\t60", "Verify", "Average patches per policy: 60" },
+            new object[] { typeof(cTestPatchAveragePatchesPerPolicy), "summary\tAverage\nTotal Policies: 3, Total Advertisements: 180, Average Per Policy:60\t60", "Verify", "Total Policies: 3, Total Advertisements: 180, Average Per Policy:60" },
             new object[] { typeof(cTestPatchAveragePatches2), "Count\n3", "Verify", "Number of policies with 50+ patches: 3" },
             new object[] { typeof(cTestPatchmultipleDSUAPs), "Count\n2", "Verify", "Computers in multiple DSUAPs: 2" },
             new object[] { typeof(cTestPatchSoftwareUpdateAdvertisements), "Count\n6", "Verify", "Disabled Software Update Advertisements: 6" },
