@@ -734,6 +734,7 @@ namespace SMPDiag
         {
             AboutBox aboutBox = new AboutBox();
             aboutBox.ShowDialog();
+            aboutBox.Dispose();
         }
 
 
@@ -1363,6 +1364,7 @@ namespace SMPDiag
         {
             AboutBox aboutBox = new AboutBox();
             aboutBox.ShowDialog();
+            aboutBox.Dispose();
         }
 
         private void SwatToolsForm_MouseDoubleClick(object sender, MouseEventArgs e)

@@ -95,7 +95,7 @@ namespace SMPDiag
                     }
 
                     //Save System Info
-                    testResults = string.Format("{3} cores: {0}; Ram {1:n0} GB; {2}", procCount, (memory / 1024000000), testResults, isVM == 1 ? "Virtual" : "Physical");
+                    testResults = string.Format("{3} cores: {0}; Ram {1:n0} GB; {2}", procCount, (memory / 1073741824), testResults, isVM == 1 ? "Virtual" : "Physical");
                 }
             catch (Exception e)
             {

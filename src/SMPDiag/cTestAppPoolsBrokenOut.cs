@@ -35,21 +35,22 @@ This is testing to see if any of the following are broken out into a seperate ap
                 try
                 {
                     // get a DirectoryEntry object for the application pool class
-                    DirectoryEntry appPool = new DirectoryEntry("IIS://localhost/W3SVC/AppPools/" + PoolName);
-
-                    //  Insure the schemaClassName is IIsApplicationPool and invoke
-                    //  the EnumAppsInPool method.
-                    if ("IIsApplicationPool" == appPool.SchemaClassName)
+                    using (DirectoryEntry appPool = new DirectoryEntry("IIS://localhost/W3SVC/AppPools/" + PoolName))
                     {
-                        object[] Return = (object[])appPool.Invoke("EnumAppsInPool", null);
-                        found = true;
-
-                        //  Check each application in the pool.
-                        foreach (string Command in Return)
+                        //  Insure the schemaClassName is IIsApplicationPool and invoke
+                        //  the EnumAppsInPool method.
+                        if ("IIsApplicationPool" == appPool.SchemaClassName)
                         {
-                            if (Command.Contains("/Altiris/ClientTaskServer/")) ClientTaskServer = true;
-                            if (Command.Contains("/Altiris/TaskManagement/")) TaskManagement = true;
-                            if (Command.Contains("/Altiris/PatchManagement/")) PatchManagement = true;
+                            object[] Return = (object[])appPool.Invoke("EnumAppsInPool", null);
+                            found = true;
+
+                            //  Check each application in the pool.
+                            foreach (string Command in Return)
+                            {
+                                if (Command.Contains("/Altiris/ClientTaskServer/")) ClientTaskServer = true;
+                                if (Command.Contains("/Altiris/TaskManagement/")) TaskManagement = true;
+                                if (Command.Contains("/Altiris/PatchManagement/")) PatchManagement = true;
+                            }
                         }
                     }
                 }

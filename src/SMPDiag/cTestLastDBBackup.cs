@@ -37,6 +37,7 @@ left join msdb.dbo.[sysmaintplan_logdetail] pld on pld.task_detail_id = pl.task_
 where line3 like + '%' + DB_NAME () + '%'
 and pl.start_time > GETDATE () - 7
 group by pld.succeeded, p.id, sp.subplan_id
+order by MAX (pld.end_time) desc
 end
 else 
 select 'summary' = 'No Backups detected in the last 7 days', 'errorLevel' = 1";

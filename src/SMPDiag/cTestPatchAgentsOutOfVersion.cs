@@ -15,7 +15,7 @@ SET @CurrentPatchVersion = (
 SELECT COUNT(*)
 	FROM Inv_AeX_AC_Client_Agent aca
 		JOIN vRM_Computer_Item vci ON vci.Guid = aca._ResourceGuid
-	WHERE (aca.[Agent Name] = 'Software Update Plug-in') AND (aca.[Product Version] < @CurrentPatchVersion)";
+	WHERE (aca.[Agent Name] = 'Software Update Plug-in') AND (CAST ('/' + aca.[Product Version] + '/' AS hierarchyid) < CAST ('/' + @CurrentPatchVersion + '/' AS hierarchyid))";
         private const string detailsSQlQuery =
 @"DECLARE @CurrentPatchVersion nvarchar(20)
 SET @CurrentPatchVersion = (
@@ -28,7 +28,7 @@ SELECT aca.[Product Version] AS [Plug-in Version]
 , COUNT(aca._ResourceGuid) AS [Number of Agents]
 	FROM Inv_AeX_AC_Client_Agent aca
 		JOIN vRM_Computer_Item vci ON vci.Guid = aca._ResourceGuid
-	WHERE (aca.[Agent Name] = 'Software Update Plug-in') AND (aca.[Product Version] < @CurrentPatchVersion)
+	WHERE (aca.[Agent Name] = 'Software Update Plug-in') AND (CAST ('/' + aca.[Product Version] + '/' AS hierarchyid) < CAST ('/' + @CurrentPatchVersion + '/' AS hierarchyid))
 	GROUP BY aca.[Product Version]";
 
         private long resultCount = 0;

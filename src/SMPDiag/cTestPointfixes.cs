@@ -69,9 +69,10 @@ ORDER BY i.Name";
 
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(pointfixKey + @"\" + RollupToSearchFor);
-
-                registryValueExists = rk != null;
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(pointfixKey + @"\" + RollupToSearchFor))
+                {
+                    registryValueExists = rk != null;
+                }
             }
             catch (Exception)
             {

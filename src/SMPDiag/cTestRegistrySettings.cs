@@ -66,7 +66,7 @@ namespace SMPDiag
                         errorLevel = eAutoErrorLevel.Action;
                         resultString += String.Format("PauseTaskManagers enabled.   ");
                     }
-                  
+                    rk.Close();
 
                 }
 
