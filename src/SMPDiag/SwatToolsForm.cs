@@ -1362,9 +1362,7 @@ namespace SMPDiag
 
         private void helpPictureBox_Click(object sender, EventArgs e)
         {
-            AboutBox aboutBox = new AboutBox();
-            aboutBox.ShowDialog();
-            aboutBox.Dispose();
+            ShowAbout();
         }
 
         private void SwatToolsForm_MouseDoubleClick(object sender, MouseEventArgs e)
