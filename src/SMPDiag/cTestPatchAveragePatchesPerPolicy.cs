@@ -27,7 +27,7 @@ namespace SMPDiag
 
 				while (reader.Read())
 				{
-					if (reader["summary"] != null)
+					if (reader["summary"] != DBNull.Value)
 					{
 						testResults = reader["summary"].ToString();
 
